@@ -1,0 +1,222 @@
+using System;
+using System.Drawing;
+using System.Windows.Forms;
+using CMSRLib;
+using CUSBLib;
+using USBMSR_Utility;
+
+namespace HIDMSR_Utility
+{
+    /// <summary>
+    /// The utility's main window: looks for the reader, reads its settings into the controls and
+    /// writes them back.
+    /// </summary>
+    public class frmMain : Form
+    {
+        /// <summary>
+        /// The 24 setting controls, in the order of Update's values.
+        /// </summary>
+        private static readonly String[] s_arrsSettingNames =
+        {
+            "txtPackagePrefix", "txtPackageSuffix", "txtTK1Prefix", "txtTK1Suffix", "txtTK2Prefix", "txtTK2Suffix",
+            "txtTK3Prefix", "txtTK3Suffix", "cobTK1Decode", "cobTK2Decode", "cobTK3Decode", "txtOutputOrder",
+            "cobLanguage", "txtTK1SS", "txtTK1ES", "txtTK2SS", "txtTK2ES", "txtTK3SS", "txtTK3ES",
+            "txtTK1Err", "txtTK2Err", "txtTK3Err", "txtSuccessPrefix", "txtFailurePrefix"
+        };
+        /// <summary>
+        /// For each of Restore's 23 values, the index of its setting control: the 13 strings, the
+        /// three decode modes, the output order, then the six sentinels.
+        /// </summary>
+        private static readonly int[] s_arriRestoreToSetting =
+        {
+            0, 1, 2, 3, 4, 5, 6, 7, 19, 20, 21, 22, 23, 8, 9, 10, 11, 13, 14, 15, 16, 17, 18
+        };
+
+        private System.ComponentModel.IContainer components;
+        internal UsbHidComm m_UsbHidComm;
+        internal CSpecifiedHidMSR m_HidMSR;
+        /// <summary>
+        /// the program's folder, where the *.KEY keyboard maps are
+        /// </summary>
+        private String m_sBaseDir;
+        /// <summary>
+        /// connected or not, and the firmware version
+        /// </summary>
+        private String m_sConnectState = String.Empty;
+        internal Control[] m_arrSettingControls;
+        internal ComboBox cobLanguage;
+        internal RadioButton rdbKeyboardMode;
+        internal RadioButton rdbUSBMode;
+        internal CheckBox chkReader;
+        internal CheckBox chkBeep;
+        internal CheckBox chkOPOS;
+        internal NumericUpDown numPolling;
+        internal Button btnRead;
+        internal Button btnWrite;
+        internal Label lblStatus;
+
+        public frmMain()
+        {
+            m_HidMSR = new CSpecifiedHidMSR();
+            InitializeComponent();
+        }
+
+        private void frmMain_Load(object sender, EventArgs e)
+        {
+            m_HidMSR.InitialCurrentDirectoryPath(out m_sBaseDir);
+            m_HidMSR.InitialLanuageItems(m_sBaseDir, cobLanguage);
+            m_UsbHidComm.ReCreateSpecifedUsbPortUsbPort();
+        }
+
+        private void m_UsbHidComm_OnSpecifiedDeviceArrived(object sender, EventArgs e)
+        {
+            String sFv;
+            m_HidMSR.DeclareSetFeature(m_UsbHidComm.SpecifiedUsbhid);
+            m_HidMSR.GetFirmwareVersion(m_UsbHidComm.SpecifiedUsbhid, out sFv);
+            ShowStatus("Connected, firmware " + sFv, String.Empty);
+        }
+
+        private void m_UsbHidComm_OnSpecifiedDeviceRemoved(object sender, EventArgs e)
+        {
+            ShowStatus("Not connected", String.Empty);
+        }
+
+        /// <summary>
+        /// The reader's mode into the mode controls, and Restore's values onto the setting controls.
+        /// </summary>
+        private void btnRead_Click(object sender, EventArgs e)
+        {
+            SpecifiedHidUsbDevice oUsb = m_UsbHidComm.SpecifiedUsbhid;
+            bool blMode, blRead, blBeep, blOpos;
+            byte bPolling;
+            String[] arrsVal;
+            int iFail = m_HidMSR.GetMSRSetting(oUsb, out blMode, out blRead, out blBeep, out blOpos, out bPolling) ? 0 : 1;
+            rdbUSBMode.Checked = blMode;
+            rdbKeyboardMode.Checked = !blMode;
+            chkReader.Checked = blRead;
+            chkBeep.Checked = blBeep;
+            chkOPOS.Checked = blOpos;
+            numPolling.Value = bPolling;
+            iFail += m_HidMSR.Restore(oUsb, s_arriRestoreToSetting.Length, out arrsVal);
+            for (int i = 0; i < arrsVal.Length; i++)
+            {
+                m_HidMSR.SetUIValueFromSaveInfo(m_arrSettingControls[s_arriRestoreToSetting[i]], arrsVal[i]);
+            }
+            ShowStatus(m_sConnectState, "Read: " + iFail + " failure(s)");
+        }
+
+        /// <summary>
+        /// The mode controls, the chosen language's keyboard map and the setting controls to the reader.
+        /// </summary>
+        private void btnWrite_Click(object sender, EventArgs e)
+        {
+            SpecifiedHidUsbDevice oUsb = m_UsbHidComm.SpecifiedUsbhid;
+            String[] arrsVal = new String[m_arrSettingControls.Length];
+            int iFail = m_HidMSR.SetMSRSetting(oUsb, rdbUSBMode.Checked, chkReader.Checked, chkBeep.Checked, chkOPOS.Checked, (byte)numPolling.Value) ? 0 : 1;
+            for (int i = 0; i < arrsVal.Length; i++)
+            {
+                // The value is what follows the delimiter, as a settings file holds it.
+                String sLine = m_HidMSR.GetUIValueToSaveInfo(m_arrSettingControls[i], "=", false);
+                arrsVal[i] = sLine.Substring(sLine.IndexOf('=') + 1);
+            }
+            try
+            {
+                iFail += m_HidMSR.Update(oUsb, CTextStreamReadWrite.CombineDirAndFile(m_sBaseDir, cobLanguage.Text + ".KEY"), arrsVal);
+                ShowStatus(m_sConnectState, "Write: " + iFail + " failure(s)");
+            }
+            catch (Exception ex) when (ex is FormatException || ex is OverflowException)
+            {
+                // The output order must be a number from 0 to 255.
+                ShowStatus(m_sConnectState, "Write: " + ex.Message);
+            }
+        }
+
+        private void ShowStatus(String sConnectState, String sResult)
+        {
+            m_sConnectState = sConnectState;
+            lblStatus.Text = (sResult == String.Empty) ? sConnectState : sConnectState + " - " + sResult;
+        }
+
+        private void InitializeComponent()
+        {
+            components = new System.ComponentModel.Container();
+            m_UsbHidComm = new UsbHidComm(components);
+            m_UsbHidComm.Vendor_ID = "0x0483";
+            m_UsbHidComm.Product_ID = "0x5750";
+            m_UsbHidComm.OnSpecifiedDeviceArrived += new EventHandler(m_UsbHidComm_OnSpecifiedDeviceArrived);
+            m_UsbHidComm.OnSpecifiedDeviceRemoved += new EventHandler(m_UsbHidComm_OnSpecifiedDeviceRemoved);
+
+            TableLayoutPanel tblSettings = new TableLayoutPanel();
+            tblSettings.ColumnCount = 4;
+            tblSettings.Dock = DockStyle.Top;
+            tblSettings.AutoSize = true;
+            m_arrSettingControls = new Control[s_arrsSettingNames.Length];
+            for (int i = 0; i < s_arrsSettingNames.Length; i++)
+            {
+                String sName = s_arrsSettingNames[i];
+                Control ctrl = new TextBox();
+                if (sName.StartsWith("cob"))
+                {
+                    ComboBox cobx = new ComboBox();
+                    cobx.DropDownStyle = ComboBoxStyle.DropDownList;
+                    if (sName != "cobLanguage")
+                    {
+                        cobx.Items.AddRange(new object[] { "Scan code", "HID usage code" });
+                        cobx.SelectedIndex = 0;
+                    }
+                    ctrl = cobx;
+                }
+                ctrl.Name = sName;
+                ctrl.Width = 160;
+                Label lbl = NewControl<Label>("lbl" + sName.Substring(3), sName.Substring(3));
+                lbl.Anchor = AnchorStyles.Left;
+                tblSettings.Controls.Add(lbl);
+                tblSettings.Controls.Add(ctrl);
+                m_arrSettingControls[i] = ctrl;
+            }
+            cobLanguage = (ComboBox)m_arrSettingControls[12];
+            // Update reads the output order as a number.
+            m_arrSettingControls[11].Text = "0";
+
+            FlowLayoutPanel pnlMode = new FlowLayoutPanel();
+            pnlMode.Dock = DockStyle.Top;
+            pnlMode.AutoSize = true;
+            rdbKeyboardMode = NewControl<RadioButton>("rdbKeyboardMode", "HID keyboard");
+            rdbKeyboardMode.Checked = true;
+            rdbUSBMode = NewControl<RadioButton>("rdbUSBMode", "USB peripheral");
+            chkReader = NewControl<CheckBox>("chkReader", "Reader");
+            chkBeep = NewControl<CheckBox>("chkBeep", "Beep");
+            chkOPOS = NewControl<CheckBox>("chkOPOS", "OPOS");
+            Label lblPolling = NewControl<Label>("lblPolling", "Polling (10 ms)");
+            numPolling = new NumericUpDown();
+            numPolling.Name = "numPolling";
+            numPolling.Maximum = 255;
+            numPolling.Width = 60;
+            btnRead = NewControl<Button>("btnRead", "Read");
+            btnRead.Click += new EventHandler(btnRead_Click);
+            btnWrite = NewControl<Button>("btnWrite", "Write");
+            btnWrite.Click += new EventHandler(btnWrite_Click);
+            pnlMode.Controls.AddRange(new Control[] { rdbKeyboardMode, rdbUSBMode, chkReader, chkBeep, chkOPOS, lblPolling, numPolling, btnRead, btnWrite });
+
+            lblStatus = new Label();
+            lblStatus.Dock = DockStyle.Bottom;
+            lblStatus.Height = 24;
+
+            Controls.Add(tblSettings);
+            Controls.Add(pnlMode);
+            Controls.Add(lblStatus);
+            ClientSize = new Size(760, 480);
+            Text = "HIDMSR Utility";
+            Load += new EventHandler(frmMain_Load);
+        }
+
+        private static T NewControl<T>(String sName, String sText) where T : Control, new()
+        {
+            T ctrl = new T();
+            ctrl.Name = sName;
+            ctrl.Text = sText;
+            ctrl.AutoSize = true;
+            return ctrl;
+        }
+    }
+}
