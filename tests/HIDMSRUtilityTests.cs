@@ -72,6 +72,29 @@ namespace Tests
             return m_frmMain;
         }
 
+        /// <summary>
+        /// Runs action, closing the first window that opens over the main one; gives its caption.
+        /// </summary>
+        private static string CloseNextDialog(Action action)
+        {
+            string sText = null;
+            EventHandler idle = null;
+            idle = delegate
+            {
+                Form frmDialog = Application.OpenForms.Cast<Form>().FirstOrDefault(frm => !(frm is frmMain));
+                if (frmDialog != null)
+                {
+                    Application.Idle -= idle;
+                    sText = frmDialog.Text;
+                    frmDialog.Close();
+                }
+            };
+            Application.Idle += idle;
+            action();
+            Application.Idle -= idle;
+            return sText;
+        }
+
         private Control Setting(string sName)
         {
             return Array.Find(m_frmMain.m_arrSettingControls, ctrl => ctrl.Name == sName);
@@ -169,6 +192,129 @@ namespace Tests
             Assert.Equal("NO", arrsVal[12]);
             Assert.Equal(new[] { "0", "1", "0", "57" }, arrsVal.Skip(13).Take(4));
             Assert.Equal("?", arrsVal[22]);
+        }
+
+        /// <summary>
+        /// The setting controls' values as a settings file holds them.
+        /// </summary>
+        private string[] SettingValues()
+        {
+            return m_frmMain.m_arrSettingControls.Select(ctrl => ctrl is ComboBox && ctrl != m_frmMain.cobLanguage
+                                                                  ? ((ComboBox)ctrl).SelectedIndex.ToString() : ctrl.Text).ToArray();
+        }
+
+        private string SaveDistinctValues()
+        {
+            string sPath = Path.GetTempFileName();
+            for (int i = 0; i < m_frmMain.m_arrSettingControls.Length; i++)
+            {
+                if (m_frmMain.m_arrSettingControls[i] is TextBox)
+                {
+                    m_frmMain.m_arrSettingControls[i].Text = i + "<CR>";
+                }
+            }
+            ((ComboBox)Setting("cobTK3Decode")).SelectedIndex = 1;
+            m_frmMain.SaveSettingsFile(sPath);
+            return sPath;
+        }
+
+        private void ChangeAllValues()
+        {
+            foreach (Control ctrl in m_frmMain.m_arrSettingControls)
+            {
+                if (ctrl is ComboBox)
+                {
+                    ((ComboBox)ctrl).SelectedIndex = -1;
+                }
+                else
+                {
+                    ctrl.Text = "changed";
+                }
+            }
+        }
+
+        [Fact]
+        public void U4_SaveWritesOneLinePerSettingControl()
+        {
+            ShowMainWindow();
+            string sPath = SaveDistinctValues();
+            string[] arrsLines = File.ReadAllLines(sPath);
+            File.Delete(sPath);
+            Assert.Equal(24, arrsLines.Length);
+            Assert.Equal("PackagePrefix=0<CR>", arrsLines[0]);
+            Assert.Equal("bTK3Decod=1", arrsLines[10]);
+            Assert.Equal("OutputOrder=11<CR>", arrsLines[11]);
+            Assert.Equal("bLanguag=ENGLISH", arrsLines[12]);
+            Assert.Equal("FailurePrefix=23<CR>", arrsLines[23]);
+        }
+
+        [Fact]
+        public void U5_LoadGivesEveryControlItsSavedValueAndRefusesAnotherLineCount()
+        {
+            ShowMainWindow();
+            string sPath = SaveDistinctValues();
+            string[] arrsSaved = SettingValues();
+            ChangeAllValues();
+            m_frmMain.LoadSettingsFile(sPath);
+            Assert.Equal(arrsSaved, SettingValues());
+            Assert.Equal("ENGLISH", m_frmMain.cobLanguage.Text);
+
+            File.WriteAllText(sPath, "PackagePrefix=a\r\nPackageSuffix=b\r\nTK1Prefix=c\r\n");
+            ChangeAllValues();
+            string[] arrsBefore = SettingValues();
+            string sCaption = CloseNextDialog(() => m_frmMain.LoadSettingsFile(sPath));
+            File.Delete(sPath);
+            Assert.Equal("Load settings", sCaption);
+            Assert.Equal(arrsBefore, SettingValues());
+        }
+
+        [Fact]
+        public void U6_SavedAndLoadedFilesAreListedOnceAndChoosingOneLoadsIt()
+        {
+            ShowMainWindow();
+            string sPath = SaveDistinctValues();
+            string[] arrsSaved = SettingValues();
+            m_frmMain.LoadSettingsFile(sPath);
+            string[] arrsHistory = m_frmMain.lstHistory.Items.Cast<string>().ToArray();
+            Assert.Single(arrsHistory, sPath);
+            Assert.Equal(arrsHistory, File.ReadAllLines(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "History.txt")));
+
+            ChangeAllValues();
+            m_frmMain.lstHistory.SelectedIndex = Array.IndexOf(arrsHistory, sPath);
+            File.Delete(sPath);
+            Assert.Equal(arrsSaved, SettingValues());
+        }
+
+        [Fact]
+        public void ReadSaveInfoTakesOnlyTheNeededNumberOfLines()
+        {
+            string sPath = Path.GetTempFileName();
+            CSpecifiedHidMSR oHidMSR = new CSpecifiedHidMSR();
+            string[] arrsVal;
+            // Blank lines do not count; a line without the delimiter gives an empty value.
+            File.WriteAllText(sPath, "A=1\r\n\r\nB=x=y\nno delimiter\r\n");
+            Assert.True(oHidMSR.ReadSaveInfo(sPath, "=", 3, out arrsVal));
+            Assert.Equal(new[] { "1", "x=y", "" }, arrsVal);
+            Assert.False(oHidMSR.ReadSaveInfo(sPath, "=", 4, out arrsVal));
+            Assert.False(oHidMSR.ReadSaveInfo(sPath, "=", 2, out arrsVal));
+            File.Delete(sPath);
+        }
+
+        [Fact]
+        public void SetComboBoxFromSaveInfoTakesAnIndexInRangeOrTheLanguageText()
+        {
+            ShowMainWindow();
+            ComboBox cobDecode = (ComboBox)Setting("cobTK1Decode");
+            Assert.True(m_frmMain.m_HidMSR.SetUIValueFromSaveInfo(cobDecode, "1"));
+            Assert.Equal(1, cobDecode.SelectedIndex);
+            Assert.False(m_frmMain.m_HidMSR.SetUIValueFromSaveInfo(cobDecode, "2"));
+            Assert.False(m_frmMain.m_HidMSR.SetUIValueFromSaveInfo(cobDecode, "-1"));
+            Assert.Equal(1, cobDecode.SelectedIndex);
+            Assert.Throws<FormatException>(() => m_frmMain.m_HidMSR.SetUIValueFromSaveInfo(cobDecode, "ENGLISH"));
+
+            m_frmMain.cobLanguage.SelectedIndex = -1;
+            Assert.True(m_frmMain.m_HidMSR.SetUIValueFromSaveInfo(m_frmMain.cobLanguage, "ENGLISH"));
+            Assert.Equal(0, m_frmMain.cobLanguage.SelectedIndex);
         }
 
         [Fact]

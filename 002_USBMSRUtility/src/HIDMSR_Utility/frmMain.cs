@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
+using System.Text;
 using System.Windows.Forms;
 using CMSRLib;
 using CUSBLib;
@@ -9,7 +11,7 @@ namespace HIDMSR_Utility
 {
     /// <summary>
     /// The utility's main window: looks for the reader, reads its settings into the controls and
-    /// writes them back.
+    /// writes them back, and saves and loads them as settings files, keeping a list of recent ones.
     /// </summary>
     public class frmMain : Form
     {
@@ -32,6 +34,15 @@ namespace HIDMSR_Utility
             0, 1, 2, 3, 4, 5, 6, 7, 19, 20, 21, 22, 23, 8, 9, 10, 11, 13, 14, 15, 16, 17, 18
         };
 
+        /// <summary>
+        /// between a setting's name and its value in a settings file
+        /// </summary>
+        private const String DELIMITER = "=";
+        /// <summary>
+        /// the recent settings files, one path a line, beside the program
+        /// </summary>
+        private const String HISTORY_FILE = "History.txt";
+
         private System.ComponentModel.IContainer components;
         internal UsbHidComm m_UsbHidComm;
         internal CSpecifiedHidMSR m_HidMSR;
@@ -53,6 +64,11 @@ namespace HIDMSR_Utility
         internal NumericUpDown numPolling;
         internal Button btnRead;
         internal Button btnWrite;
+        internal Button btnSave;
+        internal Button btnLoad;
+        internal ListBox lstHistory;
+        private SaveFileDialog sfdSettings;
+        private OpenFileDialog ofdSettings;
         internal Label lblStatus;
 
         public frmMain()
@@ -65,6 +81,7 @@ namespace HIDMSR_Utility
         {
             m_HidMSR.InitialCurrentDirectoryPath(out m_sBaseDir);
             m_HidMSR.InitialLanuageItems(m_sBaseDir, cobLanguage);
+            ShowHistory();
             m_UsbHidComm.ReCreateSpecifedUsbPortUsbPort();
         }
 
@@ -128,6 +145,89 @@ namespace HIDMSR_Utility
             {
                 // The output order must be a number from 0 to 255.
                 ShowStatus(m_sConnectState, "Write: " + ex.Message);
+            }
+        }
+
+        private void btnSave_Click(object sender, EventArgs e)
+        {
+            String sPath;
+            if (m_HidMSR.ShowSaveFileDialog(sfdSettings, out sPath))
+            {
+                SaveSettingsFile(sPath);
+            }
+        }
+
+        private void btnLoad_Click(object sender, EventArgs e)
+        {
+            String sPath;
+            if (m_HidMSR.ShowOpenFileDialog(ofdSettings, out sPath))
+            {
+                LoadSettingsFile(sPath);
+            }
+        }
+
+        private void lstHistory_SelectedIndexChanged(object sender, EventArgs e)
+        {
+            if (lstHistory.SelectedIndex >= 0)
+            {
+                LoadSettingsFile((String)lstHistory.SelectedItem);
+            }
+        }
+
+        /// <summary>
+        /// One line per setting control, then the file goes into the recent list.
+        /// </summary>
+        internal void SaveSettingsFile(String sPath)
+        {
+            StringBuilder sbInfo = new StringBuilder();
+            foreach (Control ctrl in m_arrSettingControls)
+            {
+                sbInfo.Append(m_HidMSR.GetUIValueToSaveInfo(ctrl, DELIMITER, true));
+            }
+            new CTextStreamReadWrite(sPath).Write(sbInfo.ToString());
+            AddToHistory(sPath);
+        }
+
+        /// <summary>
+        /// The file's values onto the setting controls, and the file into the recent list; a file
+        /// with another number of lines is refused and changes nothing.
+        /// </summary>
+        internal void LoadSettingsFile(String sPath)
+        {
+            String[] arrsVal;
+            if (!m_HidMSR.ReadSaveInfo(sPath, DELIMITER, m_arrSettingControls.Length, out arrsVal))
+            {
+                MessageBox.Show(this, sPath + " is not a settings file.", "Load settings");
+                return;
+            }
+            for (int i = 0; i < arrsVal.Length; i++)
+            {
+                m_HidMSR.SetUIValueFromSaveInfo(m_arrSettingControls[i], arrsVal[i]);
+            }
+            AddToHistory(sPath);
+        }
+
+        /// <summary>
+        /// Adds the path to the history file, once, and shows the list again.
+        /// </summary>
+        private void AddToHistory(String sPath)
+        {
+            List<String> lstPaths = new List<String>(m_HidMSR.getHistoryFileList(m_sBaseDir, HISTORY_FILE) ?? new String[0]);
+            if (!lstPaths.Contains(sPath))
+            {
+                lstPaths.Add(sPath);
+                new CTextStreamReadWrite(CTextStreamReadWrite.CombineDirAndFile(m_sBaseDir, HISTORY_FILE)).Write(String.Join("\r\n", lstPaths) + "\r\n");
+                ShowHistory();
+            }
+        }
+
+        private void ShowHistory()
+        {
+            String[] arrsPaths = m_HidMSR.getHistoryFileList(m_sBaseDir, HISTORY_FILE);
+            lstHistory.Items.Clear();
+            if (arrsPaths != null)
+            {
+                lstHistory.Items.AddRange(arrsPaths);
             }
         }
 
@@ -196,16 +296,27 @@ namespace HIDMSR_Utility
             btnRead.Click += new EventHandler(btnRead_Click);
             btnWrite = NewControl<Button>("btnWrite", "Write");
             btnWrite.Click += new EventHandler(btnWrite_Click);
-            pnlMode.Controls.AddRange(new Control[] { rdbKeyboardMode, rdbUSBMode, chkReader, chkBeep, chkOPOS, lblPolling, numPolling, btnRead, btnWrite });
+            btnSave = NewControl<Button>("btnSave", "Save");
+            btnSave.Click += new EventHandler(btnSave_Click);
+            btnLoad = NewControl<Button>("btnLoad", "Load");
+            btnLoad.Click += new EventHandler(btnLoad_Click);
+            pnlMode.Controls.AddRange(new Control[] { rdbKeyboardMode, rdbUSBMode, chkReader, chkBeep, chkOPOS, lblPolling, numPolling, btnRead, btnWrite, btnSave, btnLoad });
+            sfdSettings = new SaveFileDialog();
+            ofdSettings = new OpenFileDialog();
+
+            lstHistory = new ListBox();
+            lstHistory.Dock = DockStyle.Fill;
+            lstHistory.SelectedIndexChanged += new EventHandler(lstHistory_SelectedIndexChanged);
 
             lblStatus = new Label();
             lblStatus.Dock = DockStyle.Bottom;
             lblStatus.Height = 24;
 
+            Controls.Add(lstHistory);
             Controls.Add(tblSettings);
             Controls.Add(pnlMode);
             Controls.Add(lblStatus);
-            ClientSize = new Size(760, 480);
+            ClientSize = new Size(800, 560);
             Text = "HIDMSR Utility";
             Load += new EventHandler(frmMain_Load);
         }

@@ -213,10 +213,10 @@ namespace USBMSR_Utility
             if (obx != null) { cobx = (ComboBox)obx; }
             if (cobx == null) { return false; }
             sname = cobx.Name.ToUpper();
-            // Matches the control name as spelled "LANUAGE". Such a combo box takes the saved
-            // text. Every other combo box takes a numeric index, and Convert.ToInt32 throws when
-            // the text is not a number.
-            if (sname.IndexOf("LANUAGE") > -1)
+            // A name holding "LANGUAGE", such as cobLanguage, whose text GetUIValueToSaveInfo saves:
+            // that combo box takes the saved text. Every other combo box takes a numeric index, and
+            // Convert.ToInt32 throws when the text is not a number.
+            if (sname.IndexOf("LANGUAGE") > -1)
             {
                 try
                 {
