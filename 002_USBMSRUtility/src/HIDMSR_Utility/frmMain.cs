@@ -133,8 +133,8 @@ namespace HIDMSR_Utility
             for (int i = 0; i < arrsVal.Length; i++)
             {
                 // The value is what follows the delimiter, as a settings file holds it.
-                String sLine = m_HidMSR.GetUIValueToSaveInfo(m_arrSettingControls[i], "=", false);
-                arrsVal[i] = sLine.Substring(sLine.IndexOf('=') + 1);
+                String sLine = m_HidMSR.GetUIValueToSaveInfo(m_arrSettingControls[i], DELIMITER, false);
+                arrsVal[i] = sLine.Substring(sLine.IndexOf(DELIMITER) + DELIMITER.Length);
             }
             try
             {
