@@ -149,6 +149,14 @@ namespace Tests
             oUsb.ReadData();
             Assert.Equal(1, iEvents);
             Assert.True(oUsb.ConnectStatus);
+
+            // Enabled again after a disable, the same device still reads.
+            oUsb.DisabledDevice();
+            Assert.True(oUsb.EnabledDevice());
+            File.AppendAllText(sPath, ";4111=29?\n");
+            oUsb.ReadData();
+            Assert.Equal(2, iEvents);
+            Assert.True(oUsb.ConnectStatus);
             File.Delete(sPath);
         }
 
@@ -179,6 +187,13 @@ namespace Tests
             m_UsbHidComm.SpecifiedUsbhid.Dispose();
             Assert.False(m_UsbHidComm.SpecifiedUsbhid.ConnectStatus);
             Assert.Equal(2, m_iRemoved);
+
+            // Disposing the component closes its device.
+            m_UsbHidComm.ReCreateSpecifedUsbPortUsbPort();
+            oUsb = m_UsbHidComm.SpecifiedUsbhid;
+            m_UsbHidComm.Dispose();
+            Assert.False(oUsb.ConnectStatus);
+            Assert.Null(m_UsbHidComm.SpecifiedUsbhid);
         }
 
         [Theory]

@@ -47,7 +47,6 @@ namespace Tests
                 }
                 finally
                 {
-                    frmShown.m_UsbHidComm.SpecifiedUsbhid.DisabledDevice();
                     frmShown.Close();
                 }
             };
@@ -106,17 +105,21 @@ namespace Tests
             string sLanguage = null, sStatus = null;
             object[] arrItems = null;
             bool blConnected = false;
+            SpecifiedHidUsbDevice oUsb = null;
             RunProgram(delegate (frmMain frmShown)
             {
                 arrItems = frmShown.cobLanguage.Items.Cast<object>().ToArray();
                 sLanguage = frmShown.cobLanguage.Text;
-                blConnected = frmShown.m_UsbHidComm.SpecifiedUsbhid.ConnectStatus;
+                oUsb = frmShown.m_UsbHidComm.SpecifiedUsbhid;
+                blConnected = oUsb.ConnectStatus;
                 sStatus = frmShown.lblStatus.Text;
             });
             Assert.Equal(new object[] { "ENGLISH" }, arrItems);
             Assert.Equal("ENGLISH", sLanguage);
             Assert.True(blConnected);
             Assert.Equal("Connected, firmware STUB-MSR 1.00", sStatus);
+            // Closing the window closes the reader.
+            Assert.False(oUsb.ConnectStatus);
         }
 
         [Fact]

@@ -97,7 +97,7 @@ namespace CUSBLib
         public CHidUsb(String sVID, String sPID)
         {
             // One manual-reset event per instance, shared by every overlapped Read and Write;
-            // CloseDevice closes it.
+            // CloseDevice closes it and ConnectDevice makes it again.
             m_Overlapped = new CApiDeclare.OVERLAPPED();
             /// 创建事件
             this.m_Overlapped.Event = CApiDeclare.CreateEvent
@@ -283,6 +283,11 @@ namespace CUSBLib
             int iErrCode = 0;
             int iWaitRet;
             Boolean bRW = false;
+            // The kernel may still fill the buffer and the overlapped structure after ReadFile has
+            // returned, so the buffer stays pinned and the structure in unmanaged memory until the
+            // read has ended.
+            GCHandle hInputBuffer;
+            IntPtr ipOverlapped;
             // Returns silently, with no event, when not connected.
             if (!this.m_connectState)
                 return;
@@ -295,12 +300,15 @@ namespace CUSBLib
             this.m_Overlapped.OffsetHigh = 0u;
 
             CApiDeclare.ResetEvent(this.m_Overlapped.Event);
+            hInputBuffer = GCHandle.Alloc(inputBuffer, GCHandleType.Pinned);
+            ipOverlapped = Marshal.AllocHGlobal(Marshal.SizeOf(this.m_Overlapped));
+            Marshal.StructureToPtr(this.m_Overlapped, ipOverlapped, false);
             try
             {
                 /// read data assy. from usb
                 bRW = CApiDeclare.ReadFile(this.m_ihHidDev, inputBuffer,
                                                 InputReportLength, ref iByteRead,
-                                                ref this.m_Overlapped);
+                                                ipOverlapped);
                 if (bRW == false)
                 {
                     /// read fail...
@@ -321,7 +329,7 @@ namespace CUSBLib
                             {
                                 case CApiDeclare.WAIT_OBJECT_0:
                                     /// overlapped operate success
-                                    bRW = CApiDeclare.GetOverlappedResult(this.m_ihHidDev, ref this.m_Overlapped, out iByteRead, true);
+                                    bRW = CApiDeclare.GetOverlappedResult(this.m_ihHidDev, ipOverlapped, out iByteRead, true);
                                     /// if success
                                     if (bRW)
                                         break;
@@ -329,10 +337,11 @@ namespace CUSBLib
                                     CloseDevice();
                                     break;
                                 // A read not completed at the moment of the check is cancelled,
-                                // and this call delivers nothing.
+                                // and this call delivers nothing; it waits for the cancel to end.
                                 case CApiDeclare.WAIT_TIMEOUT:
                                     /// wait over time
                                     CApiDeclare.CancelIo(this.m_ihHidDev);
+                                    CApiDeclare.GetOverlappedResult(this.m_ihHidDev, ipOverlapped, out iByteRead, true);
                                     break;
                                 default:
                                     /// other wait fail
@@ -366,6 +375,11 @@ namespace CUSBLib
                 throw ex;
 
             }
+            finally
+            {
+                hInputBuffer.Free();
+                Marshal.FreeHGlobal(ipOverlapped);
+            }
 
         }
 
@@ -378,12 +392,18 @@ namespace CUSBLib
         protected void Write(OutputReport oOutRpt)
         {
             int iByteWrite = 0;
+            GCHandle hOutBuffer;
+            IntPtr ipOverlapped;
             // A null report is ignored. The buffer goes out as is, so its first byte is the report
             // ID and its length is BufferLength.
             if (oOutRpt == null)
             {
                 return;
             }
+            // As in Read, the buffer stays pinned and the overlapped structure in unmanaged memory
+            // until the write has ended.
+            hOutBuffer = GCHandle.Alloc(oOutRpt.Buffer, GCHandleType.Pinned);
+            ipOverlapped = Marshal.AllocHGlobal(Marshal.SizeOf(this.m_Overlapped));
             try
             {
                 //初始化异步结构
@@ -392,11 +412,16 @@ namespace CUSBLib
                 this.m_Overlapped.Offset = 0u;
                 this.m_Overlapped.OffsetHigh = 0u;
                 CApiDeclare.ResetEvent(this.m_Overlapped.Event);
-                // Returns as soon as the request is issued; Read and Write share m_Overlapped and
-                // its event, so they must not run at the same time.
-                CApiDeclare.WriteFile(this.m_ihHidDev, oOutRpt.Buffer,
+                Marshal.StructureToPtr(this.m_Overlapped, ipOverlapped, false);
+                // Returns when the write has ended; Read and Write share m_Overlapped and its
+                // event, so they must not run at the same time.
+                if (!CApiDeclare.WriteFile(this.m_ihHidDev, oOutRpt.Buffer,
                                       oOutRpt.BufferLength, ref iByteWrite,
-                                      ref this.m_Overlapped);
+                                      ipOverlapped)
+                    && (Convert.ToUInt32(Marshal.GetLastWin32Error()) == CApiDeclare.ERROR_IO_PENDING))
+                {
+                    CApiDeclare.GetOverlappedResult(this.m_ihHidDev, ipOverlapped, out iByteWrite, true);
+                }
             }
             catch (Exception ex)
             {
@@ -405,6 +430,11 @@ namespace CUSBLib
                 // The device is closed before the exception leaves, so callers see a disconnect
                 // event first.
                 throw new HidUsbException( "Exception:Write Data.");
+            }
+            finally
+            {
+                hOutBuffer.Free();
+                Marshal.FreeHGlobal(ipOverlapped);
             }
             return;
         }
@@ -422,9 +452,9 @@ namespace CUSBLib
         protected Boolean HidSetFeature(SetFeatureReport oFeatRpt)
         {
             Boolean bRet = false;
-            Byte[] inData = oFeatRpt.Buffer;
             if (oFeatRpt == null)
                 return false;
+            Byte[] inData = oFeatRpt.Buffer;
             try
             {
                 // A length other than FeatureReportLength skips the call and counts as failure.
@@ -731,9 +761,9 @@ namespace CUSBLib
                 /// 捕获非操作系统异常
                 Marshal.GetLastWin32Error();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                
+                Console.WriteLine(ex.ToString());
             }
             finally
             {
@@ -776,14 +806,21 @@ namespace CUSBLib
             /// 重新创建前先断开
             if (m_ihHidDev != IntPtr.Zero)
             {
-                // Subscribers are dropped before closing, so this close raises no disconnect
-                // event; they stay unsubscribed afterwards.
+                // Subscribers are held aside while closing, so this close raises no disconnect
+                // event; they are subscribed again afterwards.
+                System.EventHandler ehDisconnect = this.OnDeviceDisconnect;
                 if (this.OnDeviceDisconnect != null)
                 {
                     OnDeviceDisconnect = null;
                 }
                 CloseDevice();
+                OnDeviceDisconnect = ehDisconnect;
                 m_ihHidDev = IntPtr.Zero;
+            }
+            /// CloseDevice closed the overlapped event, so it is made again
+            if (this.m_Overlapped.Event == IntPtr.Zero)
+            {
+                this.m_Overlapped.Event = CApiDeclare.CreateEvent(0, CApiDeclare.TRUE, 0, "");
             }
             /// 创建HID句柄
             m_ihHidDev = CApiDeclare.CreateFile(m_DevicePath, CApiDeclare.GENERIC_WRITE | CApiDeclare.GENERIC_READ, CApiDeclare.FILE_SHARE_WRITE | CApiDeclare.FILE_SHARE_READ, 0, CApiDeclare.OPEN_EXISTING, CApiDeclare.FILE_FLAG_OVERLAPPED, 0);

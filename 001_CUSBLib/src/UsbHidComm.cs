@@ -343,6 +343,17 @@ namespace CUSBLib
             {
                 components.Dispose();
             }
+            // The device goes with the component; its handlers are removed first, as when it is
+            // created again.
+            if (disposing && (this.m_SpecifiedDevice != null))
+            {
+                this.m_SpecifiedDevice.DataReceive -= new DataRecievedEventHandler(this.DataRecieved);
+                this.m_SpecifiedDevice.DataSend -= new DataSendEventHandler(this.DataSend);
+                this.m_SpecifiedDevice.OnDeviceConnect -= new EventHandler(this.DeviceArrived);
+                this.m_SpecifiedDevice.OnDeviceDisconnect -= new EventHandler(this.DeviceRemoved);
+                this.m_SpecifiedDevice.Dispose();
+                this.m_SpecifiedDevice = null;
+            }
             base.Dispose(disposing);
         }
 

@@ -237,6 +237,18 @@ namespace HIDMSR_Utility
             lblStatus.Text = (sResult == String.Empty) ? sConnectState : sConnectState + " - " + sResult;
         }
 
+        /// <summary>
+        /// The container holds m_UsbHidComm, which closes the reader.
+        /// </summary>
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && (components != null))
+            {
+                components.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+
         private void InitializeComponent()
         {
             components = new System.ComponentModel.Container();
