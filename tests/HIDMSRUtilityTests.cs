@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using CUSBLib;
 using HIDMSR_Utility;
@@ -348,15 +349,26 @@ namespace Tests
             string sPath = Path.GetTempFileName();
             File.WriteAllText(sPath, "a = 97, &H04\r\nb = &H62, 5\r\n99, &h06\r\n\r\nd = 100, 7\r\nnot a key line\r\ne = 101, 8\r\n");
             byte[] arrbKeyMap;
-            Assert.True(new CSpecifiedHidMSR().LoadLanuage(sPath, out arrbKeyMap));
+            // A line of neither form ends the map, which then falls short of 256 keys.
+            Assert.False(new CSpecifiedHidMSR().LoadLanuage(sPath, out arrbKeyMap));
             File.Delete(sPath);
             Assert.Equal(512, arrbKeyMap.Length);
-            // A line of neither form ends the map.
             Assert.Equal(new byte[] { 97, 0x04, 0x62, 5, 99, 0x06, 100, 7, 0, 0 }, arrbKeyMap.Take(10));
 
             Assert.True(new CSpecifiedHidMSR().LoadLanuage("ENGLISH.KEY", out arrbKeyMap));
             Assert.Equal(new byte[] { 32, 0x2C, 33, 0x1E }, arrbKeyMap.Take(4));
-            Assert.Equal(new byte[] { 126, 0x35, 0 }, arrbKeyMap.Skip(188).Take(3));
+            Assert.Equal(new byte[] { 126, 0x35, 0, 0 }, arrbKeyMap.Skip(188).Take(4));
+            Assert.Equal(new byte[] { 255, 0 }, arrbKeyMap.Skip(510));
+        }
+
+        [Fact]
+        public void AReplyWhoseCodeHoldsNoStringReadsAsEmpty()
+        {
+            // What the reader answers to a GetFeature with no query before it.
+            object[] arroArgs = { new byte[133], true, null };
+            Assert.True((bool)typeof(CSpecifiedHidMSR).GetMethod("ReplaceGetFeatureWithSymbol", BindingFlags.NonPublic | BindingFlags.Instance)
+                                                       .Invoke(new CSpecifiedHidMSR(), arroArgs));
+            Assert.Equal(string.Empty, arroArgs[2]);
         }
 
         [Fact]

@@ -272,16 +272,19 @@ namespace USBMSR_Utility
                 {
                     if (iVal > 76) { iVal = 1; }
                     numUpDown.Value = iVal;
+                    blretval = true;
                 }
                 else if (sname.IndexOf("TK2") > -1)
                 {
                     if (iVal > 37) { iVal = 1; }
                     numUpDown.Value = iVal;
+                    blretval = true;
                 }
                 else if (sname.IndexOf("TK3") > -1)
                 {
                     if (iVal > 104) { iVal = 1; }
                     numUpDown.Value = iVal;
+                    blretval = true;
                 }
                 else
                 {
@@ -509,7 +512,7 @@ namespace USBMSR_Utility
                 }
 
                 if (iValidCounter == key_buff_count) { return true; }
-                return true;                
+                return false;                
             }
             catch (Exception ex)
             {
@@ -1162,7 +1165,7 @@ namespace USBMSR_Utility
         /// <summary>
         /// Reads the reply to a string query. The command code in byte 1 picks, through GetCmdInfo,
         /// the byte that holds the string length (ipos) and the offset where the string starts
-        /// (iStrPosition). The method returns true even when the length is 0 or the symbol
+        /// (iStrPosition). The method returns true when the length is 0, and false when the symbol
         /// translation reports failure; sFeatureStr then stays empty.
         /// </summary>
         private bool ReplaceGetFeatureWithSymbol(byte[] arrbGetfea, bool blTransSymbo, out string sFeatureStr)
@@ -1180,9 +1183,9 @@ namespace USBMSR_Utility
 
             iMeetAA255 = 0;
             // j advances both here and in the loop header, so only every second byte from
-            // iStrPosition on is tested. When 30 of those bytes are 0xFF, the reply counts as
-            // success and sFeatureStr is left empty.
-            for (int j = iStrPosition; j < arrbGetfea.Length; j++)
+            // iStrPosition on (from 0 for a code with no string position) is tested. When 30 of
+            // those bytes are 0xFF, the reply counts as success and sFeatureStr is left empty.
+            for (int j = Math.Max(iStrPosition, 0); j < arrbGetfea.Length; j++)
             {
                 if (arrbGetfea[j++] == 0xFF) { iMeetAA255++; }
                 if (iMeetAA255 >= 30)
@@ -1193,6 +1196,7 @@ namespace USBMSR_Utility
 
             // Both values come from the device reply. A length of 0, or a command code with no
             // string position, leaves sFeatureStr empty.
+            blret = true;
             if ((iStrLen > 0) && (iStrPosition > -1))
             {
                 if (blTransSymbo)
@@ -1200,7 +1204,6 @@ namespace USBMSR_Utility
                 else
                 { sFeatureStr = Encoding.ASCII.GetString(arrbGetfea, iStrPosition, iStrLen); }
             }//sout
-            blret = true;
             arrbGetfea = null;
             return blret;
         }
