@@ -36,7 +36,7 @@ namespace Tests
         [Fact]
         public void L1_ConnectOpensTheDeviceWithItsReportLengths()
         {
-            Assert.True(m_UsbHidComm.ReCreateSpecifedUsbPortUsbPort());
+            Assert.True(m_UsbHidComm.ReCreateSpecifedUsbPort());
             Assert.Equal(1, m_iArrived);
             Assert.Equal(0, m_iRemoved);
             SpecifiedHidUsbDevice oUsb = m_UsbHidComm.SpecifiedUsbhid;
@@ -50,7 +50,7 @@ namespace Tests
         public void L1_ConnectWithoutTheDeviceRaisesRemoval()
         {
             Environment.SetEnvironmentVariable("HIDSTUB_DEVICE", "none");
-            Assert.False(m_UsbHidComm.ReCreateSpecifedUsbPortUsbPort());
+            Assert.False(m_UsbHidComm.ReCreateSpecifedUsbPort());
             Assert.Equal(0, m_iArrived);
             Assert.Equal(1, m_iRemoved);
             Assert.False(m_UsbHidComm.SpecifiedUsbhid.ConnectStatus);
@@ -60,7 +60,7 @@ namespace Tests
         public void L1_ConnectWithAnEmptyIdCreatesNothing()
         {
             m_UsbHidComm.Product_ID = "";
-            Assert.False(m_UsbHidComm.ReCreateSpecifedUsbPortUsbPort());
+            Assert.False(m_UsbHidComm.ReCreateSpecifedUsbPort());
             Assert.Null(m_UsbHidComm.SpecifiedUsbhid);
             Assert.Equal(0, m_iArrived + m_iRemoved);
         }
@@ -95,7 +95,7 @@ namespace Tests
         [Fact]
         public void L3_SetFeatureSendsAQueryAndGetFeatureReadsTheAnswer()
         {
-            m_UsbHidComm.ReCreateSpecifedUsbPortUsbPort();
+            m_UsbHidComm.ReCreateSpecifedUsbPort();
             SpecifiedHidUsbDevice oUsb = m_UsbHidComm.SpecifiedUsbhid;
             Assert.True(oUsb.SetFeature(new byte[] { 0x00, 0x91 }));
             byte[] arrbAnswer = oUsb.GetFeature();
@@ -107,7 +107,7 @@ namespace Tests
         [Fact]
         public void L3_ARefusedFeatureReportKeepsTheDeviceOpen()
         {
-            m_UsbHidComm.ReCreateSpecifedUsbPortUsbPort();
+            m_UsbHidComm.ReCreateSpecifedUsbPort();
             SpecifiedHidUsbDevice oUsb = m_UsbHidComm.SpecifiedUsbhid;
             Assert.False(oUsb.SetFeature(new byte[] { 0x00, 0x7F }));
             Assert.True(oUsb.ConnectStatus);
@@ -117,7 +117,7 @@ namespace Tests
         [Fact]
         public void L3_AFeatureReportToADeviceGoneFromTheBusClosesIt()
         {
-            m_UsbHidComm.ReCreateSpecifedUsbPortUsbPort();
+            m_UsbHidComm.ReCreateSpecifedUsbPort();
             SpecifiedHidUsbDevice oUsb = m_UsbHidComm.SpecifiedUsbhid;
             Environment.SetEnvironmentVariable("HIDSTUB_DEVICE", "none");
             Assert.False(oUsb.SetFeature(new byte[] { 0x00, 0x91 }));
@@ -138,7 +138,7 @@ namespace Tests
                 arrbReceived = e.data;
                 iEvents++;
             };
-            m_UsbHidComm.ReCreateSpecifedUsbPortUsbPort();
+            m_UsbHidComm.ReCreateSpecifedUsbPort();
             SpecifiedHidUsbDevice oUsb = m_UsbHidComm.SpecifiedUsbhid;
 
             oUsb.ReadData();
@@ -175,7 +175,7 @@ namespace Tests
         [Fact]
         public void L6_DisableAndDisposeCloseTheDeviceAndRaiseRemoval()
         {
-            m_UsbHidComm.ReCreateSpecifedUsbPortUsbPort();
+            m_UsbHidComm.ReCreateSpecifedUsbPort();
             SpecifiedHidUsbDevice oUsb = m_UsbHidComm.SpecifiedUsbhid;
             Assert.True(oUsb.DisabledDevice());
             Assert.False(oUsb.ConnectStatus);
@@ -183,13 +183,13 @@ namespace Tests
             Assert.Equal(1, m_iRemoved);
             Assert.False(oUsb.SetFeature(new byte[] { 0x00, 0x91 }));
 
-            m_UsbHidComm.ReCreateSpecifedUsbPortUsbPort();
+            m_UsbHidComm.ReCreateSpecifedUsbPort();
             m_UsbHidComm.SpecifiedUsbhid.Dispose();
             Assert.False(m_UsbHidComm.SpecifiedUsbhid.ConnectStatus);
             Assert.Equal(2, m_iRemoved);
 
             // Disposing the component closes its device.
-            m_UsbHidComm.ReCreateSpecifedUsbPortUsbPort();
+            m_UsbHidComm.ReCreateSpecifedUsbPort();
             oUsb = m_UsbHidComm.SpecifiedUsbhid;
             m_UsbHidComm.Dispose();
             Assert.False(oUsb.ConnectStatus);
@@ -205,7 +205,7 @@ namespace Tests
         {
             m_UsbHidComm.Vendor_ID = sVID;
             m_UsbHidComm.Product_ID = sPID;
-            Assert.Equal(iArrived == 1, m_UsbHidComm.ReCreateSpecifedUsbPortUsbPort());
+            Assert.Equal(iArrived == 1, m_UsbHidComm.ReCreateSpecifedUsbPort());
             Assert.Equal(iArrived, m_iArrived);
             Assert.Equal(iRemoved, m_iRemoved);
         }

@@ -30,7 +30,7 @@ namespace CUSBLibExample
                 Console.WriteLine("data: " + Encoding.ASCII.GetString(e.data, 1, e.data.Length - 1).TrimEnd('\0'));
             };
             // Without the device, the removal has been printed and there is nothing more to do.
-            if (usbHidComm.ReCreateSpecifedUsbPortUsbPort())
+            if (usbHidComm.ReCreateSpecifedUsbPort())
             {
                 SpecifiedHidUsbDevice oUsb = usbHidComm.SpecifiedUsbhid;
                 // The firmware-version query; the answer holds the length at byte 3 and the text from byte 4.

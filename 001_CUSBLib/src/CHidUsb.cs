@@ -618,22 +618,22 @@ namespace CUSBLib
         private UInt32 StrTransNum(String sVal)
         {
             String stemp;
-            int iCov = sVal.Length;
+            int iLength = sVal.Length;
 
             if (this.IsHex(sVal))
             {
                 // E.g. "0x1A" gives 26 and "0x" alone gives 0; without the prefix "0483" is read
                 // as decimal 483. Empty gives 0, which blocks the device search.
-                iCov = sVal.Length - 2;
-                if (iCov > 0)
+                iLength = sVal.Length - 2;
+                if (iLength > 0)
                 {
-                    stemp = sVal.Substring(2, iCov);
+                    stemp = sVal.Substring(2, iLength);
                     return Convert.ToUInt32(stemp, 16);
                 }
             }
             else
             {
-                if (iCov > 0)
+                if (iLength > 0)
                 {
                     return Convert.ToUInt32(sVal, 10);
                 }
@@ -839,15 +839,15 @@ namespace CUSBLib
                 throw HidUsbException.LastWinErrorException("CreatFile failed.");
             }
             
-            int iIOD = -1;
+            int iPreparsedData = -1;
             // Preparsed data is freed in the finally block whether or not reading the caps
             // succeeds.
-            if (CApiDeclare.HidD_GetPreparsedData(this.m_ihHidDev, out iIOD))
+            if (CApiDeclare.HidD_GetPreparsedData(this.m_ihHidDev, out iPreparsedData))
             {
                 try
                 {
                     CApiDeclare.HIDP_CAPS capsHid = new CApiDeclare.HIDP_CAPS();
-                    CApiDeclare.HidP_GetCaps(iIOD, ref capsHid);
+                    CApiDeclare.HidP_GetCaps(iPreparsedData, ref capsHid);
                     /// 获得输入报表长度
                     m_iInputReportLength = capsHid.InputReportByteLength;
                     /// 获得输出报表长度
@@ -865,7 +865,7 @@ namespace CUSBLib
                 }
                 finally
                 {
-                    CApiDeclare.HidD_FreePreparsedData(ref iIOD);
+                    CApiDeclare.HidD_FreePreparsedData(ref iPreparsedData);
                 }
             }
             else

@@ -130,7 +130,7 @@ namespace CUSBLib
         /// <summary>
         /// 创建特定USB设备
         /// </summary>
-        public Boolean ReCreateSpecifedUsbPortUsbPort()
+        public Boolean ReCreateSpecifedUsbPort()
         {
             // Both IDs must be set; otherwise nothing changes and false is returned.
             if (m_sVendorID == string.Empty)
@@ -138,12 +138,12 @@ namespace CUSBLib
                 return false;
             }
             // These copies survive the teardown below, which clears both fields.
-            String keepm_sVendorID = m_sVendorID;
+            String sKeepVendorID = m_sVendorID;
             if (m_sProductID == string.Empty)
             {
                 return false;
             }
-            String keepm_sProductID = m_sProductID;
+            String sKeepProductID = m_sProductID;
             if (this.m_SpecifiedDevice != null)
             {
                 // Handlers are removed before Dispose so the disconnect raised while closing is
@@ -160,8 +160,8 @@ namespace CUSBLib
             }
             if (this.m_SpecifiedDevice == null)
             {
-                m_sVendorID = keepm_sVendorID;
-                m_sProductID = keepm_sProductID;
+                m_sVendorID = sKeepVendorID;
+                m_sProductID = sKeepProductID;
                 this.m_SpecifiedDevice = new SpecifiedHidUsbDevice(m_sVendorID, m_sProductID);
                 this.m_SpecifiedDevice.DataReceive += new DataRecievedEventHandler(this.DataRecieved);
                 this.m_SpecifiedDevice.DataSend += new DataSendEventHandler(this.DataSend);

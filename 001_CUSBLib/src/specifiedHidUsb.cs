@@ -141,9 +141,9 @@ namespace CUSBLib
             if (this.DataReceive != null)
             {
                 // The cast holds because CreateInputReport returns SpecifiedInputReport.
-                SpecifiedInputReport speOutReport = (SpecifiedInputReport)oInRep;
+                SpecifiedInputReport speInReport = (SpecifiedInputReport)oInRep;
                 /// 通知应用程序数据到达
-                this.DataReceive(this, new DataRecievedEventArgs(speOutReport.Data));
+                this.DataReceive(this, new DataRecievedEventArgs(speInReport.Data));
             }
         }
 

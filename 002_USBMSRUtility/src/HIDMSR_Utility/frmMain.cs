@@ -82,7 +82,7 @@ namespace HIDMSR_Utility
             m_HidMSR.InitialCurrentDirectoryPath(out m_sBaseDir);
             m_HidMSR.InitialLanuageItems(m_sBaseDir, cobLanguage);
             ShowHistory();
-            m_UsbHidComm.ReCreateSpecifedUsbPortUsbPort();
+            m_UsbHidComm.ReCreateSpecifedUsbPort();
         }
 
         private void m_UsbHidComm_OnSpecifiedDeviceArrived(object sender, EventArgs e)
