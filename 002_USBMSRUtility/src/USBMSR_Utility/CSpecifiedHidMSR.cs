@@ -523,28 +523,24 @@ namespace USBMSR_Utility
         /// <summary>
         /// Only upper-cased text is parsed. A line with both '=' and ',' goes to the three-part
         /// form "name = a, b". A line with only ',' goes to "a, b". Anything else, including a
-        /// blank line, returns false and ends LoadLanuage's loop. The variable names hold the
-        /// opposite symbols from what they say: iCmaSymboIndex holds '=' and iEquSymboIndex holds
-        /// ','.
+        /// blank line, returns false and ends LoadLanuage's loop.
         /// </summary>
-        private bool PrepareLanuageKeyMap(string sKeyMapLine, ref byte bCi, ref byte bIi)
+        private bool PrepareLanuageKeyMap(string sKeyMapLine, ref byte bCharCode, ref byte bUsage)
         {
-            int iCmaSymboIndex = -1, iEquSymboIndex = -1;
-            string sUpper = string.Empty;
+            int iEquSymboIndex = -1, iCmaSymboIndex = -1;
 
             if (sKeyMapLine.Length == 0) { return false; }
-            sUpper = sKeyMapLine.ToUpper();
-            sKeyMapLine = sUpper;
-            iCmaSymboIndex = sKeyMapLine.LastIndexOf( '=');
-            iEquSymboIndex = sKeyMapLine.LastIndexOf(",");
-            if ((iCmaSymboIndex > -1) && (iEquSymboIndex > -1))
+            sKeyMapLine = sKeyMapLine.ToUpper();
+            iEquSymboIndex = sKeyMapLine.LastIndexOf( '=');
+            iCmaSymboIndex = sKeyMapLine.LastIndexOf(",");
+            if ((iEquSymboIndex > -1) && (iCmaSymboIndex > -1))
             {//example: xx = 0000
-                return TokenEquCmaSymbol(sKeyMapLine, out bCi, out bIi);                
+                return TokenEquCmaSymbol(sKeyMapLine, out bCharCode, out bUsage);                
             }
             
-            if (iEquSymboIndex > -1)
+            if (iCmaSymboIndex > -1)
             {//example: xx, 0000
-                return TokenCmaSymbol(sKeyMapLine, out bCi, out bIi);                
+                return TokenCmaSymbol(sKeyMapLine, out bCharCode, out bUsage);                
             }
   
             return false;
@@ -554,19 +550,19 @@ namespace USBMSR_Utility
         /// Analysis Key Mapping(example: xx=1234 or xx,1234 ) information.
         /// </summary>
         /// <param name="sKeyMapLine">a specified line of Key content</param>
-        /// <param name="bCi">Left part of the Key infomation</param>
-        /// <param name="bIi">Right part of the Key infomation</param>
+        /// <param name="bCharCode">Left part of the Key infomation</param>
+        /// <param name="bUsage">Right part of the Key infomation</param>
         /// <returns></returns>
-        private bool TokenCmaSymbol(string sKeyMapLine, out byte bCi, out byte bIi)
+        private bool TokenCmaSymbol(string sKeyMapLine, out byte bCharCode, out byte bUsage)
         {
             bool blRetVal = false;
-            int iCmaSymboIndex = -1, iSubStrLength = 0,get_num = -1, got_num =-1;
+            int iCmaSymboIndex = -1, iSubStrLength = 0,iCharCode = -1, iUsage =-1;
             int iString2IntBase = 10;
             int iSubStrIPosition = 0;
-            string sKeyOI = string.Empty, keyept = string.Empty;
-            byte[] arrbyteKeyII = null;
+            string sKeyPart = string.Empty, sDigits = string.Empty;
+            byte[] arrbKeyPart = null;
 
-            bCi = 0;bIi = 0;
+            bCharCode = 0;bUsage = 0;
             
             iSubStrLength = sKeyMapLine.Length;
             iCmaSymboIndex = sKeyMapLine.LastIndexOf(",");
@@ -578,70 +574,70 @@ namespace USBMSR_Utility
 
             if (iSubStrLength > 0)
             {
-                sKeyOI = sKeyMapLine.Substring(iCmaSymboIndex, iSubStrLength).Trim();
+                sKeyPart = sKeyMapLine.Substring(iCmaSymboIndex, iSubStrLength).Trim();
 
                 //have sign if &H Exist ,&H010B =010B(hex) =267(dec) 
-                iSubStrIPosition = sKeyOI.IndexOf("&H");
+                iSubStrIPosition = sKeyPart.IndexOf("&H");
                 if (iSubStrIPosition >= 0)
                 {
                     iString2IntBase = 16;
-                    sKeyOI = sKeyOI.Replace("&H", "0X");
+                    sKeyPart = sKeyPart.Replace("&H", "0X");
                 }
                 else
                 {
                     iString2IntBase = 10;
                 }//10
 
-                got_num = Convert.ToInt32(sKeyOI, iString2IntBase);
-                bIi = Convert.ToByte(got_num);
+                iUsage = Convert.ToInt32(sKeyPart, iString2IntBase);
+                bUsage = Convert.ToByte(iUsage);
             }//iValidCounter
 
             //buf[i++] Character
             iSubStrLength = iCmaSymboIndex - 1;
             iCmaSymboIndex = 0;
-            sKeyOI = sKeyMapLine.Substring(iCmaSymboIndex, iSubStrLength);
+            sKeyPart = sKeyMapLine.Substring(iCmaSymboIndex, iSubStrLength);
             
-            iSubStrIPosition = sKeyOI.IndexOf("&H");
-            arrbyteKeyII = Encoding.ASCII.GetBytes(sKeyOI);
+            iSubStrIPosition = sKeyPart.IndexOf("&H");
+            arrbKeyPart = Encoding.ASCII.GetBytes(sKeyPart);
             
-            keyept = string.Empty;
-            sKeyOI = string.Empty;
+            sDigits = string.Empty;
+            sKeyPart = string.Empty;
             
-            iSubStrLength = arrbyteKeyII.Length - 1;
+            iSubStrLength = arrbKeyPart.Length - 1;
             // Scans back from the end and stops at the first byte that is not an ASCII digit (48
-            // to 57). A space before the ',' therefore yields no digits. bCi then stays 0, get_num
-            // stays -1, and the line fails.
+            // to 57). A space before the ',' therefore yields no digits. bCharCode then stays 0,
+            // iCharCode stays -1, and the line fails.
             for (int j = iSubStrLength; j >= 0; j--)
             {
                 //ACSII: 48 - 57 
-                if ((arrbyteKeyII[j] < 48) || (arrbyteKeyII[j] > 57))
+                if ((arrbKeyPart[j] < 48) || (arrbKeyPart[j] > 57))
                 { break; }
-                sKeyOI = Encoding.ASCII.GetString(arrbyteKeyII, j, 1);
-                keyept = keyept.Insert(0, sKeyOI);
+                sKeyPart = Encoding.ASCII.GetString(arrbKeyPart, j, 1);
+                sDigits = sDigits.Insert(0, sKeyPart);
             }//j
 
 
-            iSubStrLength = keyept.Length;
+            iSubStrLength = sDigits.Length;
             if (iSubStrLength > 0)
             {
                 // Only digits are collected, so a hex left part can use only the digits 0 to 9.
-                // "&H" never survives into keyept, and this Replace changes nothing.
+                // "&H" never survives into sDigits, and this Replace changes nothing.
                 if (iSubStrIPosition >= 0)
                 {
                     iString2IntBase = 16;
-                    keyept = keyept.Replace("&H", "0X");
+                    sDigits = sDigits.Replace("&H", "0X");
                 }
                 else
                 {
                     iString2IntBase = 10;
                 }
 
-                get_num = Convert.ToInt32(keyept, iString2IntBase);
-                bCi = Convert.ToByte(get_num);
+                iCharCode = Convert.ToInt32(sDigits, iString2IntBase);
+                bCharCode = Convert.ToByte(iCharCode);
 
             }//iValidCounter           
 
-            if ((got_num > -1) && (get_num > -1))
+            if ((iUsage > -1) && (iCharCode > -1))
             {
                 blRetVal = true;
             }
@@ -655,26 +651,26 @@ namespace USBMSR_Utility
         /// Analysis Key Mapping, example: xx = 1234, information.
         /// </summary>
         /// <param name="sKeyMapLine">key mapping content</param>
-        /// <param name="bCi">Left part of the infomation</param>
-        /// <param name="bIi">Right part of the infomation</param>
+        /// <param name="bCharCode">Left part of the infomation</param>
+        /// <param name="bUsage">Right part of the infomation</param>
         /// <returns></returns>
-        private bool TokenEquCmaSymbol(string sKeyMapLine,  out byte bCi, out byte bIi)
+        private bool TokenEquCmaSymbol(string sKeyMapLine,  out byte bCharCode, out byte bUsage)
         {       
-            int iCmaSymboIndex = -1, iEquSymboIndex = -1 , iSubStrLength = 0, get_num = -1 , got_num = -1;
+            int iEquSymboIndex = -1, iCmaSymboIndex = -1 , iSubStrLength = 0, iUsage = -1 , iCharCode = -1;
             int iString2IntBase = 10;
             int iSubStrIPosition = 0;
             string sUpper = string.Empty;
 
-            bCi = 0; bIi = 0;
+            bCharCode = 0; bUsage = 0;
             sUpper = sKeyMapLine.ToUpper();
             sKeyMapLine = sUpper;
-            iCmaSymboIndex = sKeyMapLine.LastIndexOf('=');
-            iEquSymboIndex = sKeyMapLine.LastIndexOf(",");
-            iCmaSymboIndex++;
-            iSubStrLength = iEquSymboIndex - iCmaSymboIndex;//got String2Int_Symbo Substring offset
+            iEquSymboIndex = sKeyMapLine.LastIndexOf('=');
+            iCmaSymboIndex = sKeyMapLine.LastIndexOf(",");
+            iEquSymboIndex++;
+            iSubStrLength = iCmaSymboIndex - iEquSymboIndex;//got String2Int_Symbo Substring offset
             if (iSubStrLength > 0)
             {
-                sUpper = sKeyMapLine.Substring(iCmaSymboIndex, iSubStrLength).Trim();
+                sUpper = sKeyMapLine.Substring(iEquSymboIndex, iSubStrLength).Trim();
                 //have sign if &H Exist ,&H010B =010B(hex) =267(dec) 
                 iSubStrIPosition = sUpper.IndexOf("&H");
                 if (iSubStrIPosition >= 0)
@@ -687,18 +683,18 @@ namespace USBMSR_Utility
                     iString2IntBase = 10;
                 }//10
                 
-                got_num = Convert.ToInt32(sUpper, iString2IntBase);
+                iCharCode = Convert.ToInt32(sUpper, iString2IntBase);
                 // Convert.ToByte throws for values above 255, and so does a negative parse. The
                 // exception rises through LoadLanuage to its caller.
-                bCi = Convert.ToByte(got_num);
+                bCharCode = Convert.ToByte(iCharCode);
             }//iValidCounter
 
             iSubStrLength  = sKeyMapLine.Length;     
-            iEquSymboIndex++;
-            iSubStrLength -= iEquSymboIndex;//got String2Int_Symbo Substring offset
+            iCmaSymboIndex++;
+            iSubStrLength -= iCmaSymboIndex;//got String2Int_Symbo Substring offset
             if (iSubStrLength > 0)
             {
-                sUpper = sKeyMapLine.Substring(iEquSymboIndex, iSubStrLength).Trim();
+                sUpper = sKeyMapLine.Substring(iCmaSymboIndex, iSubStrLength).Trim();
                 //have sign if &H Exist ,&H010B =010B(hex) =267(dec) 
                 iSubStrIPosition = sUpper.IndexOf("&H");                
                 if (iSubStrIPosition >= 0)
@@ -711,13 +707,13 @@ namespace USBMSR_Utility
                     iString2IntBase = 10;
                 }//10
                 
-                get_num = Convert.ToInt32(sUpper, iString2IntBase);
-                bIi = Convert.ToByte(get_num);
+                iUsage = Convert.ToInt32(sUpper, iString2IntBase);
+                bUsage = Convert.ToByte(iUsage);
             }//iValidCounter
 
-            // Each of got_num and get_num stays -1 when its part is empty. Either part missing
+            // Each of iCharCode and iUsage stays -1 when its part is empty. Either part missing
             // makes the line fail.
-            if ((got_num > -1) && (get_num > -1))
+            if ((iCharCode > -1) && (iUsage > -1))
             {
                 return true;
             }
