@@ -99,7 +99,7 @@ namespace CMSRLib
         }
 
         /// <summary>
-        /// Part iPart (0 to 3) of the 512-byte keyboard map.
+        /// Part bPart (0 to 3) of the 512-byte keyboard map.
         /// </summary>
         public byte[] CMD_setLanguageKeyMap(byte[] arrbKeyMap, byte bPart)
         {

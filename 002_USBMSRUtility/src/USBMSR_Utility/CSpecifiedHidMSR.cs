@@ -87,7 +87,6 @@ namespace USBMSR_Utility
         public string[] getHistoryFileList(String sDir, String sFileName)
         {
             string sPath = string.Empty, sInfo = string.Empty;
-            string sSpilt = string.Empty;
             char[] splitch = { '\r', '\n' };
             string[] arrsPath = null;
             sPath = CTextStreamReadWrite.CombineDirAndFile(sDir, sFileName);
@@ -101,8 +100,7 @@ namespace USBMSR_Utility
                     sInfo = tsrw.Read();
                     if (sInfo.Length > 0)
                     {
-                        sSpilt = sInfo;
-                        arrsPath = sSpilt.Split(splitch, StringSplitOptions.RemoveEmptyEntries);
+                        arrsPath = sInfo.Split(splitch, StringSplitOptions.RemoveEmptyEntries);
                     }
                 }
                 return arrsPath;
@@ -356,7 +354,7 @@ namespace USBMSR_Utility
             {
                 TextBox txbx = (TextBox)obx;
                 sTmp = txbx.Name;
-                iLen = (int)sTmp.Length - (int)3;
+                iLen = sTmp.Length - 3;
                 //controlPrex_controlname-sDelimeter-curVal
                 sRet = sTmp.Substring(3, iLen) + sDelimeter
                         + txbx.Text;
@@ -365,7 +363,7 @@ namespace USBMSR_Utility
             {
                 ComboBox cobx = (ComboBox)obx;
                 sTmp = cobx.Name;
-                iLen = (int)sTmp.Length - (int)3;
+                iLen = sTmp.Length - 3;
                 // The language box saves its text. Every other combo box saves SelectedIndex,
                 // which is -1 when nothing is selected.
                 if (sTmp.Equals("cobLanguage"))
@@ -384,7 +382,7 @@ namespace USBMSR_Utility
             {
                 NumericUpDown numUpDown = (NumericUpDown)obx;
                 sTmp = numUpDown.Name;
-                iLen = (int)sTmp.Length - (int)3;
+                iLen = sTmp.Length - 3;
                 //controlPrex_controlname-sDelimeter-curVal
                 sRet = sTmp.Substring(3, iLen) + sDelimeter
                     + Convert.ToString(numUpDown.Value);
@@ -394,7 +392,7 @@ namespace USBMSR_Utility
                 string sVal = string.Empty;
                 RadioButton rdbtn = (RadioButton)obx;
                 sTmp = rdbtn.Name;
-                iLen = (int)sTmp.Length - (int)3;//controlPrex
+                iLen = sTmp.Length - 3;//controlPrex
                 if (rdbtn.Checked) { sVal = "1"; }
                 else { sVal = "0"; }
                 sRet = sTmp.Substring(3, iLen) + sDelimeter
@@ -436,10 +434,9 @@ namespace USBMSR_Utility
             readsaveinfo = new CTextStreamReadWrite( sPath );
             sInfo = readsaveinfo.Read();//readbuff
 
-            string sSpilt = sInfo;
             char[] splitch = { '\r', '\n' };
             // Blank lines are dropped by the split, so they do not count toward iNeedNum.
-            arrVal = StringSpilt(sSpilt, splitch);
+            arrVal = StringSpilt(sInfo, splitch);
             if (arrVal != null)
             {                
                 //handling file content 
@@ -492,9 +489,8 @@ namespace USBMSR_Utility
             {
                 lanuagekeytsrw = new CTextStreamReadWrite( sLanuagePath );
                 sKeyMapFile = lanuagekeytsrw.Read();
-                string sSpilt = sKeyMapFile;
                 char[] splitch = { '\r', '\n' };
-                string[] oKeyMapLine = StringSpilt(sSpilt, splitch);
+                string[] oKeyMapLine = StringSpilt(sKeyMapFile, splitch);
                 if (oKeyMapLine != null)
                 {                    
                     arrbKeyMap = new byte[key_buff_count];
@@ -885,29 +881,29 @@ namespace USBMSR_Utility
         public int Update(SpecifiedHidUsbDevice oUsb, string sKeyMapPath, string[] arrsVal)
         {
             int iErrCount = 0, iCounter = 0;
-            string sD1 = string.Empty;
+            string sData = string.Empty;
             byte[] arrbCmd = null;
             stMSROutputDetail msrOO = new stMSROutputDetail();
 
             UpdateLanuage(oUsb, sKeyMapPath, ref iErrCount);
 
-            sD1 = m_sbt.ReplaceWithByte(arrsVal[iCounter++]);
-            UpdateSetFeature(oUsb, m_KBCmd.CMD_SetPackagePrefix(sD1), ref iErrCount);
-            sD1 = m_sbt.ReplaceWithByte(arrsVal[iCounter++]);
-            UpdateSetFeature(oUsb, m_KBCmd.CMD_SetPackageSuffix(sD1), ref iErrCount);
-            sD1 = m_sbt.ReplaceWithByte(arrsVal[iCounter++]);
-            UpdateSetFeature(oUsb, m_KBCmd.CMD_SetPrefixTrack1(sD1), ref iErrCount);
-            sD1 = m_sbt.ReplaceWithByte(arrsVal[iCounter++]);
-            UpdateSetFeature(oUsb, m_KBCmd.CMD_SetSuffixTrack1(sD1), ref iErrCount);
+            sData = m_sbt.ReplaceWithByte(arrsVal[iCounter++]);
+            UpdateSetFeature(oUsb, m_KBCmd.CMD_SetPackagePrefix(sData), ref iErrCount);
+            sData = m_sbt.ReplaceWithByte(arrsVal[iCounter++]);
+            UpdateSetFeature(oUsb, m_KBCmd.CMD_SetPackageSuffix(sData), ref iErrCount);
+            sData = m_sbt.ReplaceWithByte(arrsVal[iCounter++]);
+            UpdateSetFeature(oUsb, m_KBCmd.CMD_SetPrefixTrack1(sData), ref iErrCount);
+            sData = m_sbt.ReplaceWithByte(arrsVal[iCounter++]);
+            UpdateSetFeature(oUsb, m_KBCmd.CMD_SetSuffixTrack1(sData), ref iErrCount);
 
-            sD1 = m_sbt.ReplaceWithByte(arrsVal[iCounter++]);
-            UpdateSetFeature(oUsb, m_KBCmd.CMD_SetPrefixTrack2(sD1), ref iErrCount);
-            sD1 = m_sbt.ReplaceWithByte(arrsVal[iCounter++]);
-            UpdateSetFeature(oUsb, m_KBCmd.CMD_SetSuffixTrack2(sD1), ref iErrCount);
-            sD1 = m_sbt.ReplaceWithByte(arrsVal[iCounter++]);
-            UpdateSetFeature(oUsb, m_KBCmd.CMD_SetPrefixTrack3(sD1), ref iErrCount);
-            sD1 = m_sbt.ReplaceWithByte(arrsVal[iCounter++]);
-            UpdateSetFeature(oUsb, m_KBCmd.CMD_SetSuffixTrack3(sD1), ref iErrCount);
+            sData = m_sbt.ReplaceWithByte(arrsVal[iCounter++]);
+            UpdateSetFeature(oUsb, m_KBCmd.CMD_SetPrefixTrack2(sData), ref iErrCount);
+            sData = m_sbt.ReplaceWithByte(arrsVal[iCounter++]);
+            UpdateSetFeature(oUsb, m_KBCmd.CMD_SetSuffixTrack2(sData), ref iErrCount);
+            sData = m_sbt.ReplaceWithByte(arrsVal[iCounter++]);
+            UpdateSetFeature(oUsb, m_KBCmd.CMD_SetPrefixTrack3(sData), ref iErrCount);
+            sData = m_sbt.ReplaceWithByte(arrsVal[iCounter++]);
+            UpdateSetFeature(oUsb, m_KBCmd.CMD_SetSuffixTrack3(sData), ref iErrCount);
 
             //out put mode Update, orderly update 
             msrOO.TK1Decode = Convert.ToByte(arrsVal[iCounter++]);
@@ -925,16 +921,16 @@ namespace USBMSR_Utility
             msrOO.TK3ES = PrepareSentrySymbolTransByte(arrsVal[iCounter++]);
 
 
-            sD1 = m_sbt.ReplaceWithByte(arrsVal[iCounter++]);
-            UpdateSetFeature(oUsb, m_KBCmd.CMD_SetTK1Err(sD1), ref iErrCount);
-            sD1 = m_sbt.ReplaceWithByte(arrsVal[iCounter++]);
-            UpdateSetFeature(oUsb, m_KBCmd.CMD_SetTK2Err(sD1), ref iErrCount);
-            sD1 = m_sbt.ReplaceWithByte(arrsVal[iCounter++]);
-            UpdateSetFeature(oUsb, m_KBCmd.CMD_SetTK3Err(sD1), ref iErrCount);
-            sD1 = m_sbt.ReplaceWithByte(arrsVal[iCounter++]);
-            UpdateSetFeature(oUsb, m_KBCmd.CMD_SetSuccessPrefix(sD1), ref iErrCount);
-            sD1 = m_sbt.ReplaceWithByte(arrsVal[iCounter++]);
-            UpdateSetFeature(oUsb, m_KBCmd.CMD_SetFailurePrefix(sD1), ref iErrCount);
+            sData = m_sbt.ReplaceWithByte(arrsVal[iCounter++]);
+            UpdateSetFeature(oUsb, m_KBCmd.CMD_SetTK1Err(sData), ref iErrCount);
+            sData = m_sbt.ReplaceWithByte(arrsVal[iCounter++]);
+            UpdateSetFeature(oUsb, m_KBCmd.CMD_SetTK2Err(sData), ref iErrCount);
+            sData = m_sbt.ReplaceWithByte(arrsVal[iCounter++]);
+            UpdateSetFeature(oUsb, m_KBCmd.CMD_SetTK3Err(sData), ref iErrCount);
+            sData = m_sbt.ReplaceWithByte(arrsVal[iCounter++]);
+            UpdateSetFeature(oUsb, m_KBCmd.CMD_SetSuccessPrefix(sData), ref iErrCount);
+            sData = m_sbt.ReplaceWithByte(arrsVal[iCounter++]);
+            UpdateSetFeature(oUsb, m_KBCmd.CMD_SetFailurePrefix(sData), ref iErrCount);
 
             // The output mode is sent last in one command, so the decode modes, sentinels and
             // order must all be set on msrOO before this point.
@@ -993,10 +989,10 @@ namespace USBMSR_Utility
             {//update keyboard mapping
                 // Parts 0 to 3 are sent in order. Each failed part adds one error, and the parts
                 // after it are still sent.
-                UpdateSetFeature(oUsb, m_KBCmd.CMD_setLanguageKeyMap(arrbLanuageKey, (byte)0), ref iErrCount);
-                UpdateSetFeature(oUsb, m_KBCmd.CMD_setLanguageKeyMap(arrbLanuageKey, (byte)1), ref iErrCount);
-                UpdateSetFeature(oUsb, m_KBCmd.CMD_setLanguageKeyMap(arrbLanuageKey, (byte)2), ref iErrCount);
-                UpdateSetFeature(oUsb, m_KBCmd.CMD_setLanguageKeyMap(arrbLanuageKey, (byte)3), ref iErrCount);
+                UpdateSetFeature(oUsb, m_KBCmd.CMD_setLanguageKeyMap(arrbLanuageKey, 0), ref iErrCount);
+                UpdateSetFeature(oUsb, m_KBCmd.CMD_setLanguageKeyMap(arrbLanuageKey, 1), ref iErrCount);
+                UpdateSetFeature(oUsb, m_KBCmd.CMD_setLanguageKeyMap(arrbLanuageKey, 2), ref iErrCount);
+                UpdateSetFeature(oUsb, m_KBCmd.CMD_setLanguageKeyMap(arrbLanuageKey, 3), ref iErrCount);
             }
             else { iErrCount += 4; }
             arrbLanuageKey = null;            
@@ -1048,11 +1044,9 @@ namespace USBMSR_Utility
         /// </summary>
         private bool RefreshSendFeature(byte[] arrbData)
         { 
-            int iDataLen = 0;
             if (arrbData == null) { return false; }
             if (m_oSetfeature == null) { return false; }
-            iDataLen = arrbData.Length;
-            return m_oSetfeature.SendFeature(arrbData, iDataLen);
+            return m_oSetfeature.SendFeature(arrbData, arrbData.Length);
         }
 
         /// <summary>
@@ -1088,7 +1082,7 @@ namespace USBMSR_Utility
         {
             bool blret_val = false;
             byte[] arrbgetfea = null;
-            int index = 0, iMeetAA255 = 0;
+            int index = 0, iMeetFF = 0;
 
             msrOO = new stMSROutputDetail();
             if (oUsb.ConnectStatus && (m_oSetfeature != null) && oUsb.SetFeature(m_oSetfeature.Buffer))
@@ -1101,9 +1095,9 @@ namespace USBMSR_Utility
                         // j advances both here and in the loop header, so only bytes 0, 2, 4 and
                         // so on are tested. When 13 of them are 0xFF, the method returns true
                         // before filling msrOO, so the caller gets all-zero fields.
-                        if (arrbgetfea[j++] == 0xFF) { iMeetAA255++; }
-                        if (iMeetAA255 >= 13)
-                        {//if data is 0xAA~0xFF, return true
+                        if (arrbgetfea[j++] == 0xFF) { iMeetFF++; }
+                        if (iMeetFF >= 13)
+                        {//if the data is 0xFF, return true
                             return true;
                         }
                     }
@@ -1167,25 +1161,25 @@ namespace USBMSR_Utility
         private bool ReplaceGetFeatureWithSymbol(byte[] arrbGetfea, bool blTransSymbo, out string sFeatureStr)
         {
             int  ipos = -1, iMsrCmdFixposition = -1, iStrPosition = -1, iStrLen = -1;
-            int iMeetAA255 = 0;
+            int iMeetFF = 0;
             bool blret = false;
 
             sFeatureStr = string.Empty;
 
             if (arrbGetfea == null) { return false; }
             //Get Operotion 
-            m_KBCmd.GetCmdInfo((int)arrbGetfea[1], out iMsrCmdFixposition, out ipos, out iStrPosition);//use for getting data
+            m_KBCmd.GetCmdInfo(arrbGetfea[1], out iMsrCmdFixposition, out ipos, out iStrPosition);//use for getting data
             if (ipos >= 0) { iStrLen = arrbGetfea[ipos]; }
 
-            iMeetAA255 = 0;
+            iMeetFF = 0;
             // j advances both here and in the loop header, so only every second byte from
             // iStrPosition on (from 0 for a code with no string position) is tested. When 30 of
             // those bytes are 0xFF, the reply counts as success and sFeatureStr is left empty.
             for (int j = Math.Max(iStrPosition, 0); j < arrbGetfea.Length; j++)
             {
-                if (arrbGetfea[j++] == 0xFF) { iMeetAA255++; }
-                if (iMeetAA255 >= 30)
-                {//if data is 0xAA~0xFF, return true
+                if (arrbGetfea[j++] == 0xFF) { iMeetFF++; }
+                if (iMeetFF >= 30)
+                {//if the data is 0xFF, return true
                     return true;
                 }
             }
